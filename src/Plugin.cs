@@ -511,7 +511,7 @@ namespace RoguelikeUpgrades
             screen.Destroy();
             CardArtwork.Release();
             RestorePlayers();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             if (serverRegistered) NetworkServer.UnregisterHandler<UpgradePacket>();
             if (clientRegistered) NetworkClient.UnregisterHandler<UpgradePacket>();
             Instance = null;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace RoguelikeUpgrades
 {
-    public enum Rarity { Common, Rare, Legendary }
 
     public sealed class Card
     {
