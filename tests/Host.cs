@@ -76,19 +76,23 @@ sealed class Host : IDisposable
     public static NetworkConnectionToClient Connection(GameObject player) { return player.GetComponent<NetworkIdentity>().connectionToClient; }
     public static uint Id(GameObject player) { return player.GetComponent<NetworkIdentity>().netId; }
 
-    /// <summary>The wires another player's client was sent, of one kind.</summary>
-    public static Wire[] Sent(GameObject player, string kind)
+    /// <summary>The wires another player's client was sent, of one kind or of every kind.</summary>
+    public static Wire[] Sent(GameObject player, string kind = null)
     {
-        return Connection(player).sent.Cast<UpgradePacket>().Select(p => JsonUtility.FromJson<Wire>(p.Json)).Where(w => w.kind == kind).ToArray();
+        return Connection(player).sent.Cast<UpgradePacket>().Select(p => JsonUtility.FromJson<Wire>(p.Json)).Where(w => kind == null || w.kind == kind).ToArray();
     }
+
+    public static void HandIn(GameObject player, Wire wire) { Connection(player).HandIn(Plugin.Packet(wire)); }
 
     /// <summary>Another player picks a card of their open offer.</summary>
     public void Choose(GameObject player, int index)
     {
         Wire offer = Sent(player, "offer").Last();
-        Connection(player).HandIn(Plugin.Packet(new Wire { kind = "choose", epoch = offer.epoch, player = Id(player), index = index }));
+        HandIn(player, new Wire { kind = "choose", epoch = offer.epoch, player = Id(player), index = index });
         Frames();
     }
+
+    public static PlayerUpgrades State(GameObject player) { return Plugin.Instance.State(Id(player)); }
 
     public static Button[] Cards() { return Resources.FindObjectsOfTypeAll<Button>().Where(b => b.name.StartsWith("UpgradeCard") && b.isActiveAndEnabled).ToArray(); }
 
