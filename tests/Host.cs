@@ -103,6 +103,28 @@ sealed class Host : IDisposable
         Frames();
     }
 
+    /// <summary>A machine with the bet limits the host part gives.</summary>
+    public static T Machine<T>(BigNumber min, BigNumber max) where T : GameBase
+    {
+        T game = Add<T>(typeof(T).Name);
+        game.minBet = min; game.maxBet = max;
+        return game;
+    }
+
+    /// <summary>The player sets a bet at the machine and interacts with it.</summary>
+    public static void Bet(GameObject player, GameBase game, BigNumber bet)
+    {
+        game.currentBet = bet;
+        Interact(player, game);
+    }
+
+    public static void Interact(GameObject player, IInteractable target)
+    {
+        PlayerInteract interact = player.GetComponent<PlayerInteract>();
+        interact.SetTargetInteractable(target);
+        interact.OnInteractEvent();
+    }
+
     public static T Add<T>(string name, Vector3 position = default) where T : Component
     {
         GameObject node = new GameObject(name, typeof(NetworkIdentity), typeof(T));
