@@ -27,6 +27,8 @@ sealed class Host : IDisposable
     public GameManager Manager;
     public MoneyManager Money;
     public readonly List<GameObject> Players = new List<GameObject>();
+    // One settings asset that every player shares, as the game's players do.
+    public readonly PlayerSettings Settings = new PlayerSettings { maxSpeed = 4, sprintMaxSpeed = 8 };
 
     public Host(string offerCards = null, string settings = "", bool start = true)
     {
@@ -52,7 +54,7 @@ sealed class Host : IDisposable
         GameObject player = new GameObject("Player" + Players.Count, typeof(NetworkIdentity), typeof(PlayerProfile), typeof(PlayerController),
             typeof(PlayerInteract), typeof(PlayerInventory), typeof(PlayerOrgans), typeof(PlayerHead));
         player.GetComponent<PlayerProfile>().steamId = steamId == 0 ? 76561198000000001UL + (ulong)Players.Count : steamId;
-        player.GetComponent<PlayerController>()._ps = new PlayerSettings { maxSpeed = 4, sprintMaxSpeed = 8 };
+        player.GetComponent<PlayerController>()._ps = Settings;
         NetworkServer.AddPlayerForConnection(Players.Count == 0 ? NetworkServer.connections[0] : NetworkServer.AddConnection(), player);
         Players.Add(player);
         if (started) WalkOut(player);
@@ -123,6 +125,15 @@ sealed class Host : IDisposable
         PlayerInteract interact = player.GetComponent<PlayerInteract>();
         interact.SetTargetInteractable(target);
         interact.OnInteractEvent();
+    }
+
+    /// <summary>Ends a run and starts the next, which owes every started player a choice.</summary>
+    public void NextRun()
+    {
+        Manager.state = GameState.Active;
+        Frames();
+        Manager.state = GameState.Waiting;
+        Frames();
     }
 
     public static T Add<T>(string name, Vector3 position = default) where T : Component
