@@ -26,7 +26,6 @@ namespace UnityEngine
         public string name = "";
 
         public int GetInstanceID() { return id; }
-        public override string ToString() { return name; }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && destroyed; }
         public override int GetHashCode() { return id; }
 
@@ -84,7 +83,6 @@ namespace UnityEngine
         bool active = true;
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -95,7 +93,6 @@ namespace UnityEngine
             foreach (Type type in components) if (type != typeof(RectTransform) && type != typeof(Transform)) AddComponent(type);
         }
 
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return active; } }
         public bool activeInHierarchy { get { return active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
         public void SetActive(bool value) { active = value; }
@@ -112,8 +109,6 @@ namespace UnityEngine
         }
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
         public T GetComponent<T>() { return transform.GetComponent<T>(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { return transform.GetComponentInChildren<T>(includeInactive); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return transform.GetComponentsInChildren<T>(includeInactive); }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -334,7 +329,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, unscaledTime, deltaTime;
+        public static float time, unscaledTime;
     }
 
     public static class Random
@@ -367,7 +362,6 @@ namespace UnityEngine
 
         public static void Frame(float seconds)
         {
-            Time.deltaTime = seconds;
             Time.time += seconds;
             Time.unscaledTime += seconds;
             Mirror.Transport.Deliver();
@@ -396,10 +390,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero { get { return new Vector2(0, 0); } }
         public static Vector2 one { get { return new Vector2(1, 1); } }
-        public static bool operator ==(Vector2 a, Vector2 b) { return a.x == b.x && a.y == b.y; }
-        public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }
-        public override bool Equals(object other) { return other is Vector2 v && v == this; }
-        public override int GetHashCode() { return HashCode.Combine(x, y); }
     }
 
     public struct Vector3
@@ -414,8 +404,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
-        public static Vector3 operator *(float d, Vector3 a) { return a * d; }
-        public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
     }
 
     public struct Vector4
@@ -483,7 +471,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction action) { listeners.Add(action); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke() { foreach (UnityAction action in listeners.ToArray()) action(); }
     }
 }

@@ -12,7 +12,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public struct BigNumber : IComparable<BigNumber>
+public struct BigNumber
 {
     public readonly double value;
     public BigNumber(double value) { this.value = value; }
@@ -34,7 +34,6 @@ public struct BigNumber : IComparable<BigNumber>
     public static bool operator !=(BigNumber a, BigNumber b) { return a.value != b.value; }
     public override bool Equals(object other) { return other is BigNumber n && n == this; }
     public override int GetHashCode() { return value.GetHashCode(); }
-    public int CompareTo(BigNumber other) { return value.CompareTo(other.value); }
 
     public static BigNumber Min(BigNumber a, BigNumber b) { return a < b ? a : b; }
     public static BigNumber Max(BigNumber a, BigNumber b) { return a > b ? a : b; }

@@ -115,21 +115,14 @@ public class CasinoTests
         Assert.True(game.isPlaying);
     }
 
-    static PlayerUpgrades Holding(params string[] ids)
-    {
-        PlayerUpgrades state = new PlayerUpgrades();
-        foreach (string id in ids) state.Grant(id);
-        return state;
-    }
-
     [Fact]
     public void LimitCutsTheMaximumWithoutRaisingIt()
     {
-        Assert.Equal(0, NativeFinance.Limit(0, 100, Holding("TheGrinder")).value);
-        Assert.Equal(20, NativeFinance.Limit(200, 100, Holding("TheGrinder")).value, 6);
-        Assert.Equal(1, NativeFinance.Limit(5, 100, Holding("TheGrinder")).value, 6);
-        Assert.Equal(0.5, NativeFinance.Limit(0.5, 100, Holding("TheGrinder")).value, 6);
-        PlayerUpgrades rush = Holding(Enumerable.Repeat("AdrenalineRush", 6).ToArray());
+        Assert.Equal(0, NativeFinance.Limit(0, 100, Host.Holding("TheGrinder")).value);
+        Assert.Equal(20, NativeFinance.Limit(200, 100, Host.Holding("TheGrinder")).value, 6);
+        Assert.Equal(1, NativeFinance.Limit(5, 100, Host.Holding("TheGrinder")).value, 6);
+        Assert.Equal(0.5, NativeFinance.Limit(0.5, 100, Host.Holding("TheGrinder")).value, 6);
+        PlayerUpgrades rush = Host.Holding(Enumerable.Repeat("AdrenalineRush", 6).ToArray());
         Assert.Equal(10, NativeFinance.Limit(100, 100, rush).value, 6);
         rush.Grant("AdrenalineRush");
         Assert.Equal(0, NativeFinance.Limit(100, 100, rush).value);
@@ -149,7 +142,7 @@ public class CasinoTests
     [Fact]
     public void SizeStopsAtFortyPercentAndPayoutFollowsIt()
     {
-        PlayerUpgrades both = Holding("Downsizing", "DeepPockets", "DeepPockets", "DeepPockets");
+        PlayerUpgrades both = Host.Holding("Downsizing", "DeepPockets", "DeepPockets", "DeepPockets");
         Assert.Equal(0.45, both.Scale, 6);
         Assert.Equal(1.825, both.PayoutMultiplier(true), 6);
         both.Grant("DeepPockets");
@@ -157,14 +150,14 @@ public class CasinoTests
         Assert.Equal(1.9, both.PayoutMultiplier(true), 6);
         both.Grant("DeepPockets");
         Assert.Equal(1.9, both.PayoutMultiplier(true), 6);
-        Assert.Equal(1.4, Holding("BlindMansBluff").PayoutMultiplier(true), 6);
-        Assert.Equal(1.0, Holding("BlindMansBluff").PayoutMultiplier(false), 6);
+        Assert.Equal(1.4, Host.Holding("BlindMansBluff").PayoutMultiplier(true), 6);
+        Assert.Equal(1.0, Host.Holding("BlindMansBluff").PayoutMultiplier(false), 6);
     }
 
     [Fact]
     public void PlayerMoneyRules()
     {
-        PlayerUpgrades state = Holding("TheGrinder", "AdrenalineRush", "AdrenalineRush", "TaxTheRich", "PocketChange");
+        PlayerUpgrades state = Host.Holding("TheGrinder", "AdrenalineRush", "AdrenalineRush", "TaxTheRich", "PocketChange");
         Assert.Equal(14, state.MaxBet(200, 0), 6);
         Assert.Equal(0.35, state.MaxBet(0.5, 0), 6);
         state.TeammateWon(1000, 50);

@@ -94,6 +94,13 @@ sealed class Host : IDisposable
         Frames();
     }
 
+    public static PlayerUpgrades Holding(params string[] ids)
+    {
+        PlayerUpgrades state = new PlayerUpgrades();
+        foreach (string id in ids) state.Grant(id);
+        return state;
+    }
+
     public static PlayerUpgrades State(GameObject player) { return Plugin.Instance.State(Id(player)); }
 
     public static Button[] Cards() { return Resources.FindObjectsOfTypeAll<Button>().Where(b => b.name.StartsWith("UpgradeCard") && b.isActiveAndEnabled).ToArray(); }

@@ -6,13 +6,6 @@ using Xunit;
 
 public class RulesTests
 {
-    static PlayerUpgrades Holding(params string[] ids)
-    {
-        PlayerUpgrades state = new PlayerUpgrades();
-        foreach (string id in ids) state.Grant(id);
-        return state;
-    }
-
     [Fact]
     public void DealerDrawsRarityByWeight()
     {
@@ -28,7 +21,7 @@ public class RulesTests
     public void DealerRedrawsAHeldUniqueCardFromTheStackableOnes()
     {
         CardDealer dealer = new CardDealer(new Random(3), 0, 1, 0);
-        PlayerUpgrades state = Holding("Downsizing", "BlindMansBluff", "PocketChange");
+        PlayerUpgrades state = Host.Holding("Downsizing", "BlindMansBluff", "PocketChange");
         Card[] cards = Enumerable.Range(0, 50).SelectMany(_ => dealer.Deal(state)).ToArray();
         Assert.All(cards, c => Assert.Contains(c.Id, new[] { "DeepPockets", "AdrenalineRush" }));
     }

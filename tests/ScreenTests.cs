@@ -67,7 +67,7 @@ public class ScreenTests
         host.Click(0);
         EscapeMenu menu = Host.Add<EscapeMenu>("EscapeMenu");
         host.Frames();
-        Assert.Empty(Resources.FindObjectsOfTypeAll<CardHover>().Where(h => h.isActiveAndEnabled));
+        Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<CardHover>(), h => h.isActiveAndEnabled);
         menu.Open();
         host.Frames();
         CardHover card = Resources.FindObjectsOfTypeAll<CardHover>().Single(h => h.isActiveAndEnabled);
