@@ -76,7 +76,7 @@ namespace BepInEx.Configuration
             if (values.TryGetValue(section + "." + key, out string text))
             {
                 try { value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
-                catch (FormatException) { }
+                catch (Exception) { }
             }
             return new ConfigEntry<T> { Value = value };
         }

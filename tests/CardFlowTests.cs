@@ -6,6 +6,7 @@ using Mirror;
 using RoguelikeUpgrades;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 public class CardFlowTests
@@ -76,11 +77,21 @@ public class CardFlowTests
         GameObject other = host.Join(started: false);
         Assert.Equal("CHOOSE YOUR UPGRADE", Resources.FindObjectsOfTypeAll<TMP_Text>().Single(t => t.name == "Heading").text);
         Assert.Contains("Tax the Rich", Host.Cards()[0].GetComponentInChildren<TMP_Text>().text);
+        Sprite background = Host.Cards()[0].GetComponent<Image>().sprite;
+        Assert.Equal((64, 96), (background.texture.width, background.texture.height));
+        Assert.All(Host.Cards(), c => Assert.Same(background, c.GetComponent<Image>().sprite));
+        Sprite[] icons = Host.Cards().Select(c => c.GetComponentsInChildren<Image>().Single(i => i.name == "Icon").sprite).ToArray();
+        Assert.Equal(new[] { "Roguelike_Icons.TaxTheRich.png", "Roguelike_Icons.SteadyPace.png", "Roguelike_Icons.Overdrive.png" }, icons.Select(i => i.texture.name));
+        Assert.Equal((32, 32), (icons[0].texture.width, icons[0].texture.height));
         host.Click(2);
         Assert.True(Host.State(me).Has("Overdrive"));
         Assert.Contains("accepted upgrades: Overdrive", host.Log.ToString());
         Assert.Equal(new[] { "Overdrive" }, Host.Sent(other, "state").Single().cards);
         Assert.Empty(Host.Cards());
+
+        Object.Destroy(host.Loader);
+        Assert.True(background == null && background.texture == null);
+        Assert.All(icons, i => Assert.True(i == null && i.texture == null));
     }
 
     [Fact]

@@ -28,4 +28,12 @@ public class LoadTests
         host.Frames();
         Assert.Single(Host.Sent(other, "synced"));
     }
+
+    [Fact]
+    public void J1_ASettingThatCannotBeReadKeepsItsDefault()
+    {
+        using Host host = new Host(settings: "[Balance]\nTaxSlotLevelOffset = 99999999999\n", start: false);
+        Assert.Contains("[Info   :Rogue Gambling] Roguelike alpha loaded.", host.Log.ToString());
+        Assert.Equal(1, Plugin.Instance.Effects.TaxSlotLevelOffset.Value);
+    }
 }

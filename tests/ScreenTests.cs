@@ -3,6 +3,7 @@ using Mirror;
 using RoguelikeUpgrades;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 public class ScreenTests
@@ -72,6 +73,7 @@ public class ScreenTests
         host.Frames();
         CardHover card = Resources.FindObjectsOfTypeAll<CardHover>().Single(h => h.isActiveAndEnabled);
         Assert.Equal("x2", card.GetComponentsInChildren<TMP_Text>().Single(t => t.name == "Stacks").text);
+        Assert.Equal("Roguelike_Icons.SteadyPace.png", card.GetComponentsInChildren<Image>().Single(i => i.name == "Icon").sprite.texture.name);
         card.OnPointerEnter(null);
         TMP_Text description = Resources.FindObjectsOfTypeAll<TMP_Text>().Single(t => t.name == "Description");
         Assert.Equal("<b>Steady Pace</b>\n" + Catalog.Get("SteadyPace").Description, description.text);
