@@ -76,11 +76,12 @@ public class CardFlowTests
         GameObject me = host.Join();
         GameObject other = host.Join(started: false);
         Assert.Equal("CHOOSE YOUR UPGRADE", Resources.FindObjectsOfTypeAll<TMP_Text>().Single(t => t.name == "Heading").text);
-        Assert.Contains("Tax the Rich", Host.Cards()[0].GetComponentInChildren<TMP_Text>().text);
-        Sprite background = Host.Cards()[0].GetComponent<Image>().sprite;
+        Button[] cards = Host.Cards();
+        Assert.Contains("Tax the Rich", cards[0].GetComponentInChildren<TMP_Text>().text);
+        Sprite background = cards[0].GetComponent<Image>().sprite;
         Assert.Equal((64, 96), (background.texture.width, background.texture.height));
-        Assert.All(Host.Cards(), c => Assert.Same(background, c.GetComponent<Image>().sprite));
-        Sprite[] icons = Host.Cards().Select(c => c.GetComponentsInChildren<Image>().Single(i => i.name == "Icon").sprite).ToArray();
+        Assert.All(cards, c => Assert.Same(background, c.GetComponent<Image>().sprite));
+        Sprite[] icons = cards.Select(c => c.GetComponentsInChildren<Image>().Single(i => i.name == "Icon").sprite).ToArray();
         Assert.Equal(new[] { "Roguelike_Icons.TaxTheRich.png", "Roguelike_Icons.SteadyPace.png", "Roguelike_Icons.Overdrive.png" }, icons.Select(i => i.texture.name));
         Assert.Equal((32, 32), (icons[0].texture.width, icons[0].texture.height));
         host.Click(2);
