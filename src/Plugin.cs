@@ -479,10 +479,10 @@ namespace RoguelikeUpgrades
         {
             foreach (KeyValuePair<PlayerController, PlayerSettings> pair in originals)
             {
-                if (pair.Key == null) continue;
                 UnityEngine.Object applied = Settings.GetValue(pair.Key) as UnityEngine.Object;
-                Settings.SetValue(pair.Key, pair.Value);
-                // Destroys the clone installed by ApplyPlayers once the original is back.
+                if (pair.Key != null) Settings.SetValue(pair.Key, pair.Value);
+                // Destroys the clone installed by ApplyPlayers once the original is back, and the
+                // clone of a player who has since left.
                 if (applied != null && applied != pair.Value) UnityEngine.Object.Destroy(applied);
             }
             foreach (KeyValuePair<Transform, Vector3> pair in baseScales)
