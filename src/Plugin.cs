@@ -438,8 +438,7 @@ namespace RoguelikeUpgrades
                 scale = measured.ToString("P0");
             }
             else scale = "...";
-            string gold = scale;
-            screen.SetReadout("Size " + gold + "  |  Speed " + state.SpeedMultiplier.ToString("F2") + "x\nPayout +" + ((state.PayoutMultiplier(true) - 1.0) * 100.0).ToString("F0") + "%  |  Luck Base" + (state.Has("TaxTheRich") ? "\nCredit " + MoneyFormatter.FormatWithDollar(Effects.Credit(id), false) : "") + (string.IsNullOrEmpty(Effects.NoticeText) ? "" : "\n" + Effects.NoticeText));
+            screen.SetReadout("Size " + scale + "  |  Speed " + state.SpeedMultiplier.ToString("F2") + "x\nPayout +" + ((state.PayoutMultiplier(true) - 1.0) * 100.0).ToString("F0") + "%  |  Luck Base" + (state.Has("TaxTheRich") ? "\nCredit " + MoneyFormatter.FormatWithDollar(Effects.Credit(id), false) : "") + (string.IsNullOrEmpty(Effects.NoticeText) ? "" : "\n" + Effects.NoticeText));
         }
 
         void ApplyPlayers()

@@ -76,7 +76,7 @@ namespace RoguelikeUpgrades {
  /// returns that game's maximum bet, or zero when no game is found. BetLimits.Raw is held true only
  /// while the limits are read and is reset in finally, even if a getter throws.
  /// </summary>
- internal BigNumber CheapestMax(){GameBase cheap=null;BigNumber min=BigNumber.MaxValue;BetLimits.Raw=true;try{foreach(var game in games){if(game==null)continue;BigNumber bet=game.MinBet;if(bet<min||(bet==min&&cheap!=null&&game.MaxBet<cheap.MaxBet)){min=bet;cheap=game;}}var max=cheap!=null?cheap.MaxBet:BigNumber.Zero;return max;}finally{BetLimits.Raw=false;}}
+ internal BigNumber CheapestMax(){GameBase cheap=null;BigNumber min=BigNumber.MaxValue;BetLimits.Raw=true;try{foreach(var game in games){if(game==null)continue;BigNumber bet=game.MinBet;if(bet<min||(bet==min&&cheap!=null&&game.MaxBet<cheap.MaxBet)){min=bet;cheap=game;}}return cheap!=null?cheap.MaxBet:BigNumber.Zero;}finally{BetLimits.Raw=false;}}
  /// <summary>
  /// Only wins that exceed the stake count, and only the profit (payout minus stake) is used. The
  /// winner is skipped, and every other connected player holding TaxTheRich earns credit scaled

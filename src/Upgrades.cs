@@ -99,7 +99,7 @@ namespace RoguelikeUpgrades
                 + (Has("TheGrinder") ? 0.30 : 0.0)
                 + (Has("Downsizing") ? 0.10 : 0.0)
                 + (Has("TimeIsMoney") ? 0.20 : 0.0)
-                + ((Has("BlindMansBluff") && blindRestrictionsActive != false) ? 0.40 : 0.0)
+                + ((Has("BlindMansBluff") && blindRestrictionsActive) ? 0.40 : 0.0)
                 + ((Has("Downsizing") && Has("DeepPockets")) ? ((1.0 - Scale) * 0.50) : 0.0);
         }
 
