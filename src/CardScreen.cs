@@ -124,8 +124,8 @@ namespace RoguelikeUpgrades
         void Build()
         {
             TMP_Text sample = null;
-            var hudText = UnityEngine.Object.FindAnyObjectByType<GameUI>();
-            if (hudText != null) sample = hudText.GetComponentInChildren<TMP_Text>(true);
+            var hud = UnityEngine.Object.FindAnyObjectByType<GameUI>();
+            if (hud != null) sample = hud.GetComponentInChildren<TMP_Text>(true);
             // Also searches inactive objects; the scene check skips assets that are not in a
             // scene.
             if (sample == null)

@@ -233,20 +233,20 @@ namespace RoguelikeUpgrades
                         Card[] offered = new Card[3];
                         for (int i = 0; i < 3; i++)
                         {
-                            Card test_card = Catalog.Get(ids[i].Trim());
+                            Card testCard = Catalog.Get(ids[i].Trim());
                             // A unique card the player already owns is swapped for a random
                             // non-unique card of the same rarity.
-                            if (test_card.Unique && state.Has(test_card.Id))
+                            if (testCard.Unique && state.Has(testCard.Id))
                             {
                                 var replacements = new List<Card>();
                                 foreach (Card card in Catalog.All)
-                                    if (!card.Unique && card.Rarity == test_card.Rarity) replacements.Add(card);
+                                    if (!card.Unique && card.Rarity == testCard.Rarity) replacements.Add(card);
                                 // With no candidates, Range(0, 0) returns 0 and the indexer throws
                                 // ArgumentOutOfRangeException. That is an ArgumentException, so
                                 // the catch below logs it.
-                                test_card = replacements[UnityEngine.Random.Range(0, replacements.Count)];
+                                testCard = replacements[UnityEngine.Random.Range(0, replacements.Count)];
                             }
-                            offered[i] = test_card;
+                            offered[i] = testCard;
                         }
                         return offered;
                     }

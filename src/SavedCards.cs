@@ -88,9 +88,9 @@ namespace RoguelikeUpgrades
                         throw new InvalidDataException("Invalid card save");
                     foreach (SavedCardPlayer player in loaded.players)
                     {
-                        ulong netId;
+                        ulong steamId;
                         // Earned counts must lie between zero and the slot's available total.
-                        if (!ulong.TryParse(player.steamId, out netId) || netId == 0
+                        if (!ulong.TryParse(player.steamId, out steamId) || steamId == 0
                             || player.cards == null || player.earned < 0
                             || player.earned > loaded.available)
                             throw new InvalidDataException("Invalid player record");
